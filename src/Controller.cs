@@ -18,13 +18,13 @@ namespace Modest.ModelBasedTesting
 		{
 			// A null model has been reported already.
 			if (model == null) { return; }
+			if ((adapterName ?? "Diagnostic") != "Diagnostic") { throw new ArgumentException("Unknown adapter \"" + adapterName + "\"."); }
 			if (passProbability == 0) { passProbability = 0.01; }
 			if (outputfilePath == null)
 			{
 				var desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop, Environment.SpecialFolderOption.DoNotVerify);
 				outputfilePath = Path.Combine(Directory.CreateDirectory(desktop).FullName, "Outputfile.txt");
 			}
-			if ((adapterName ?? "Diagnostic") != "Diagnostic") { throw new ArgumentException("Unknown adapter \"" + adapterName + "\"."); }
 			var adapter = new DiagnosticAdapter();
 			var random = new Random();
 			int passed = 0;
