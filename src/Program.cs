@@ -355,12 +355,12 @@ namespace Modest.Executables.Motest
 			// test is run.
 			if (parameters.PrintVersion) { PrintVersion(); return; }
 			if (parameters.Help) { PrintHelp(); return; }
-			// Any exception from loading or testing is reported as a usage error, so
-			// MissingComponentException thrown here never reaches the handler in Main.
+			// Any exception from loading or testing is reported as a usage error, but for
+			// MissingComponentException, which the installation handler in Main reports.
 			try {
 			Controller.Start(ProcessParameters(parameters), parameters.TestCaseCount, parameters.MaxTestCaseLength, parameters.PassProbability, parameters.OutputfilePath, parameters.AdapterName);
 			}	
-			catch (Exception e) {
+			catch (Exception e) when (!(e is MissingComponentException)) {
 				UsageError(e.Message);
 			}
 		}

@@ -13,10 +13,11 @@ namespace Modest.Executables.Motest.Tests
 	{
 		private const string CoffeeMachine = "// coffee machine\nidle coin? paid\npaid coffee! idle\npaid tau done\ndone tea! idle\n";
 		private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+		private string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "motest.exe");
 
 		private string Run(string input, params string[] args)
 		{
-			var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "motest.exe") + "\" " + string.Join(" ", args))
+			var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args))
 			{
 				UseShellExecute = false,
 				RedirectStandardInput = true,
@@ -25,6 +26,7 @@ namespace Modest.Executables.Motest.Tests
 				WorkingDirectory = folder,
 			};
 			info.EnvironmentVariables["HOME"] = folder;
+			info.EnvironmentVariables["MONO_PATH"] = AppDomain.CurrentDomain.BaseDirectory;
 			using (var process = Process.Start(info))
 			{
 				process.StandardInput.Write(input);
@@ -80,6 +82,10 @@ namespace Modest.Executables.Motest.Tests
 			var output = Run("", Spec("bad.modest", "a coin? b\n\na b\n"), "-N", "1");
 			Assert.Contains("Error: bad.modest:3: expected 'source action target'.", output);
 			Assert.DoesNotContain("Input:", output);
+			// An installation that lacks the automaton plugin beside motest.exe.
+			foreach (var file in new[] { "motest.exe", "Modest.Language.dll" }) { File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(folder, file)); }
+			exe = Path.Combine(folder, "motest.exe");
+			Assert.Contains("Error: Could not load component, check your motest installation.", Run("", Spec("c.modest", CoffeeMachine)));
 		}
 
 		[Fact]
