@@ -64,7 +64,7 @@ namespace Modest.Executables.Motest
 			{}
 
 			public MotestParams(MotestParams other) 
-				: base((AnalysisParams)other)
+				: base(other)
 			{}
 
 			/// <summary>
