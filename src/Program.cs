@@ -286,7 +286,7 @@ namespace Modest.Executables.Motest
 				base.OnPropertyChanged(propertyName);
 				if (propertyName == "InputFiles")
 				{
-					bool stuffLoaded = true;
+					bool filesReadable = true;
 					if (this.inputFiles != null)
 					{
 						foreach (string inputFile in this.inputFiles)
@@ -296,18 +296,18 @@ namespace Modest.Executables.Motest
 								// Indexer assignment records a validation message for the named
 								// property; assigning null clears it.
 								this["InputFiles"] = "File \"" + inputFile + "\" not found.";
-								stuffLoaded = false;
+								filesReadable = false;
 								break;
 							}
 							if (!CommandLineHelper.CanReadFile(inputFile))
 							{
 								this["InputFiles"] = "Cannot read file \"" + inputFile + "\".";
-								stuffLoaded = false;
+								filesReadable = false;
 								break;
 							}
 						}
 					}
-					if (stuffLoaded)
+					if (filesReadable)
 					{
 						this["InputFiles"] = null;
 					}
